@@ -24,15 +24,13 @@ namespace GALREVAN.Framework.ElasticSearch
         /// <summary>
         /// Pings the server; a failure is logged, not thrown.
         /// </summary>
-        public static async Task<bool> TryConnectToES(ElasticClient client)
+        public static async Task TryConnectToES(ElasticClient client)
         {
             var response = await client.PingAsync();
             if (!response.IsValid)
             {
                 Log.Error("Elasticsearch is not reachable: {DebugInformation}", response.DebugInformation);
             }
-
-            return response.IsValid;
         }
 
         public static async Task<Pagination<T>> GetPagedAsync<T>(
