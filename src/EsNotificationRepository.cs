@@ -96,8 +96,11 @@ namespace GALREVAN.NotificationService.Business
 
             var queryContainer = BuildQueryContainer(applicationId, queryModel);
 
+            // Size 10000 is the most hits one search may return by default (index.max_result_window);
+            // without it only ten are returned.
             var searchRequest = new SearchRequest<NotificationEntity>(indexName)
             {
+                Size = 10000,
                 Query = new BoolQuery
                 {
                     Must = new QueryContainer[]
@@ -210,9 +213,12 @@ namespace GALREVAN.NotificationService.Business
                 });
             }
 
-            // The bulk response is not inspected here, so entities are returned as if saved even
-            // when some index operations fail.
+            // A failed index operation throws, so entities are never returned as if saved.
             var notificationElasticResponse = await esClient.BulkAsync(request);
+            if (!notificationElasticResponse.IsValid)
+            {
+                throw new InvalidOperationException(notificationElasticResponse.DebugInformation);
+            }
 
             return notifications;
         }
@@ -227,8 +233,8 @@ namespace GALREVAN.NotificationService.Business
 
             var esClient = await BuildClient(settings);
 
-            // Deleting is two steps: search with the same filters, then delete by id. The search
-            // response's Documents list limits how many matches are deleted.
+            // Deleting is two steps: search with the same filters, then delete by id. ListAllAsync's
+            // search size limits how many matches are deleted.
             var notifications = await ListAllAsync(
                 applicationId,
                 queryModel);
@@ -242,7 +248,15 @@ namespace GALREVAN.NotificationService.Business
             var dummyIds = notificationIdsToDelete.Select(x => new NotificationEntity { Id = x });
 
             // No index name is passed here; the target index comes from the client's own defaults.
-            await esClient.DeleteManyAsync(dummyIds);
+            // NEST refuses an empty list, so nothing is sent when nothing matches.
+            if (dummyIds.Any())
+            {
+                var deleteResponse = await esClient.DeleteManyAsync(dummyIds);
+                if (!deleteResponse.IsValid)
+                {
+                    throw new InvalidOperationException(deleteResponse.DebugInformation);
+                }
+            }
 
             return notifications;
         }
@@ -481,10 +495,11 @@ namespace GALREVAN.NotificationService.Business
             }
 
             var response = await esClient.BulkAsync(request);
-            // Failures are only logged. The input is still returned as if it had been saved.
+            // Failures are logged and thrown, so the input is never returned as if it had been saved.
             if (!response.IsValid)
             {
                 Log.Error(response.ToString());
+                throw new InvalidOperationException(response.DebugInformation);
             }
 
             return notificationUserLastSeens;

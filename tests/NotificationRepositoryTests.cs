@@ -20,6 +20,7 @@ namespace GALREVAN.NotificationService.Tests
             await Repository.SaveAsync(ApplicationId, new[] { notification });
 
             Assert.Equal("second", Messages(await Repository.ListAllAsync(ApplicationId, new NotificationQueryModel())));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => UnreachableRepository().SaveAsync(ApplicationId, new[] { notification }));
         }
 
         [Fact]
@@ -40,6 +41,9 @@ namespace GALREVAN.NotificationService.Tests
             });
 
             Assert.Equal("c b a", Messages(await Repository.ListAllAsync(ApplicationId, new NotificationQueryModel())));
+
+            await Repository.SaveAsync(ApplicationId, Enumerable.Range(4, 9).Select(day => Notification("u1", "d", day)).ToArray());
+            Assert.Equal(12, (await Repository.ListAllAsync(ApplicationId, new NotificationQueryModel())).Count());
         }
 
         [Fact]
@@ -73,15 +77,13 @@ namespace GALREVAN.NotificationService.Tests
         [Fact]
         public async Task DeleteManyDeletesMatchesOnly()
         {
-            await Repository.SaveAsync(ApplicationId, new[]
-            {
-                Notification("u1", "a", 1), Notification("u2", "b", 2), Notification("u1", "c", 3)
-            });
+            await Repository.SaveAsync(ApplicationId, Enumerable.Range(1, 11).Select(day => Notification("u1", "a", day)).Append(Notification("u2", "b", 12)).ToArray());
 
             var deleted = await Repository.DeleteManyAsync(ApplicationId, new NotificationQueryModel { OwnerId = "u1" });
 
-            Assert.Equal("c a", Messages(deleted));
+            Assert.Equal(11, deleted.Count());
             Assert.Equal("b", Messages(await Repository.ListAllAsync(ApplicationId, new NotificationQueryModel())));
+            Assert.Empty(await Repository.DeleteManyAsync(ApplicationId, new NotificationQueryModel { OwnerId = "u1" }));
         }
 
         [Fact]
@@ -92,6 +94,7 @@ namespace GALREVAN.NotificationService.Tests
 
             Assert.Equal(record.LastSeenAt, (await Repository.FindLastSeenByUserAsync(ApplicationId, record.UserId)).LastSeenAt);
             Assert.Null(await Repository.FindLastSeenByUserAsync(ApplicationId, Guid.NewGuid()));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => UnreachableRepository().SaveNotificationUserLastSeenAsync(ApplicationId, new[] { record }));
         }
 
         [Fact]

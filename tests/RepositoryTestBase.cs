@@ -24,13 +24,26 @@ namespace GALREVAN.NotificationService.Tests
 
         protected RepositoryTestBase()
         {
-            var settings = new ElasticSearchSettings { Url = ServerUrl, IndexName = "notifications-" + Guid.NewGuid().ToString("N") };
+            Repository = RepositoryAt(ServerUrl);
+        }
+
+        /// <summary>
+        /// A repository whose server refuses every connection.
+        /// </summary>
+        protected EsNotificationRepository UnreachableRepository()
+        {
+            return RepositoryAt("http://127.0.0.1:1");
+        }
+
+        private EsNotificationRepository RepositoryAt(string url)
+        {
+            var settings = new ElasticSearchSettings { Url = url, IndexName = "notifications-" + Guid.NewGuid().ToString("N") };
             var resolver = new NotificationSettingResolver(new Dictionary<string, ElasticSearchSettings>
             {
                 [ApplicationId.ToString()] = settings,
                 [OtherApplicationId.ToString()] = settings
             });
-            Repository = new EsNotificationRepository(resolver, NullLogger<Business.NotificationService>.Instance);
+            return new EsNotificationRepository(resolver, NullLogger<Business.NotificationService>.Instance);
         }
 
         protected NotificationEntity Notification(string ownerId, string message, int day, bool isRead = false)

@@ -64,6 +64,7 @@ namespace GALREVAN.Stubs.Elasticsearch
                             [action] = new JsonObject
                             {
                                 ["_index"] = index,
+                                ["_type"] = "_doc",
                                 ["_id"] = id,
                                 ["status"] = status,
                                 ["result"] = result
