@@ -198,17 +198,17 @@ namespace GALREVAN.NotificationService.Business
 
             request.Operations = new BulkOperationsCollection<IBulkOperation>();
 
-            foreach (var applicationPipeline in notifications)
+            foreach (var notification in notifications)
             {
                 // If new, create id. If id already present in ES, it will automatically perform conditional update instead of insert
-                if (string.IsNullOrEmpty(applicationPipeline.Id))
+                if (string.IsNullOrEmpty(notification.Id))
                 {
-                    applicationPipeline.Id = Guid.NewGuid().ToString();
+                    notification.Id = Guid.NewGuid().ToString();
                 }
 
-                request.Operations.Add(new BulkIndexOperation<NotificationEntity>(applicationPipeline)
+                request.Operations.Add(new BulkIndexOperation<NotificationEntity>(notification)
                 {
-                    Id = applicationPipeline.Id,
+                    Id = notification.Id,
                     Index = indexName
                 });
             }
