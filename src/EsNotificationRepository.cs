@@ -58,7 +58,7 @@ namespace GALREVAN.NotificationService.Business
 
             // Adds an unread condition on top of the caller's filters. If the model also sets
             // IsRead to true, both clauses must hold and the count is zero.
-            var requiredSentQueryContainer = queryContainer &&
+            var unreadQueryContainer = queryContainer &&
                 new MatchQuery()
                 {
                     Field = Infer.Field<NotificationEntity>(x => x.IsRead),
@@ -71,7 +71,7 @@ namespace GALREVAN.NotificationService.Business
                 {
                     Must = new QueryContainer[]
                     {
-                        requiredSentQueryContainer
+                        unreadQueryContainer
                     }
                 },
             };
