@@ -326,7 +326,7 @@ namespace GALREVAN.NotificationService.Business
 
             // A negative State value means "any state", so the filter is added only for a present
             // value of zero or more.
-            if (model.State != null && (int)model.State.Value > -1)
+            if (model.State != null && model.State.Value > NotificationState.All)
             {
                 queryContainer = queryContainer &&
                     new TermQuery()
