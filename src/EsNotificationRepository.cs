@@ -157,11 +157,9 @@ namespace GALREVAN.NotificationService.Business
             };
 
             // Paging values are read from the same model that supplies the filters.
-            var searchResponse = await esClient.GetPagedAsync<NotificationEntity>(
+            return await esClient.GetPagedAsync<NotificationEntity>(
                 searchRequest,
                 model);
-
-            return searchResponse;
         }
 
         public virtual async Task<NotificationEntity> FindAsync(Guid applicationId, string notificationId)
